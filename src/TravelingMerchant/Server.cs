@@ -18,7 +18,8 @@ namespace TravelingMerchant {
         private static readonly Dictionary<ZDOID, int> emotes = new Dictionary<ZDOID, int>();
 
         private static void BeetleCamp(long sender, ZPackage pkg) {
-            if (!ZNet.instance || !ZNet.instance.IsServer() || Progress == null || Active != null) return;
+            if (!ZNet.instance || !ZNet.instance.IsServer() || Progress == null || Active != null ||
+                !MerchantVisit.Ready(Progress, Now, EnvMan.instance.m_dayLengthSec)) return;
             if (throttle.TryGetValue(sender, out float at) && Time.time - at < 2f) return;
             throttle[sender] = Time.time;
             try {
@@ -99,6 +100,7 @@ namespace TravelingMerchant {
                 ReplaceRoute(Active, route);
                 Active.Set("tm.musicAt", (float)Now);
                 MerchantVisit.Initialize(Active, Progress);
+                Progress.Set("tm.lastVisitAt", (float)Now);
                 Active.Set("tm.stockDay",
                     MerchantVisit.Evening(Now, EnvMan.instance.m_dayLengthSec));
             } catch (Exception x) {
@@ -163,6 +165,7 @@ namespace TravelingMerchant {
                 leaving = Now;
                 pause = 0;
             }
+            if (leaving == 0) CheckToasts();
             if (HoldConversation(data, delta)) return;
             int evening = MerchantVisit.Evening(Now, EnvMan.instance.m_dayLengthSec);
             if (leaving == 0 && evening != data.GetInt("tm.stockDay")) {

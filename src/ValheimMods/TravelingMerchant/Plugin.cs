@@ -73,7 +73,7 @@ namespace TravelingMerchant
             foreach(var name in new[]{Merchant, Record})
             {
                 var prefab=new GameObject(name); prefab.SetActive(false); var z=prefab.AddComponent<ZNetView>(); z.m_persistent=true; z.m_distant=true;
-                if(name==Merchant){prefab.AddComponent<MerchantBody>(); var trader=prefab.AddComponent<Trader>(); trader.enabled=false; trader.m_name="Beedle"; trader.m_randomBuy.Clear(); trader.m_randomSell.Clear();}
+                if(name==Merchant){prefab.AddComponent<MerchantBody>(); var trader=prefab.AddComponent<Trader>(); trader.enabled=false; trader.m_name="Beedle"; trader.m_randomBuy.Clear(); trader.m_randomSell.Clear(); prefab.AddComponent<MerchantArrival>();}
                 PrefabManager.Instance.AddPrefab(new CustomPrefab(prefab,false)); prefab.SetActive(true);
             }
             PrefabManager.OnVanillaPrefabsAvailable -= Register;
