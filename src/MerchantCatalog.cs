@@ -54,7 +54,7 @@ public static class MerchantEconomy
                     shared.m_icons == null || shared.m_icons.Length == 0) return false;
                 if (IsSeed(p.name) || IsGear(p.name)) return true;
                 return shared.m_itemType == ItemDrop.ItemData.ItemType.Material &&
-                    (IsHide(p.name) || IsMeat(p.name) || WoodBundle(p.name) || IsOre(p.name));
+                    (IsHide(p.name) || IsMeat(p.name) || WoodBundle(p.name) || IsOre(p.name) || IsRefinedMetal(p.name));
             })
             .Select(p => p.name).Distinct()
             .OrderBy(n => n, StringComparer.Ordinal).ToArray();
