@@ -25,8 +25,8 @@ Console.WriteLine("Hammer pieces: " + string.Join(", ", ObjectDB.instance.GetIte
 
 // Inviting Beedle: the player builds a beetle sign in front of them, and he walks in and sits down.
 var inventory = player.GetInventory();
-inventory.AddItem("Wood", 10, 1, 0, 0, "", false, false);
-inventory.AddItem("Resin", 2, 1, 0, 0, "", false, false);
+player.Give("Wood", 10);
+player.Give("Resin", 2);
 GameObject signPiece = ZNetScene.instance.GetPrefab("BeedleBeetleSign");
 player.PlacePiece(signPiece, player.transform.position + player.transform.forward * 6f, Quaternion.identity);
 MerchantBody beedle = null;
@@ -37,3 +37,29 @@ if (visit != null)
     Console.WriteLine($"Route: {MerchantNavigation.Length(Server.ReadPath(visit)):F1} m; seat {visit.GetVec3("tm.seat", Vector3.zero)}");
 foreach (string line in Chat.instance.m_chatBuffer) Console.WriteLine("Chat: " + line);
 foreach (var text in Chat.instance.m_worldTexts) Console.WriteLine($"Shout over {text.m_position}: {text.m_text}");
+
+// Trading: the player steps up to Beedle, opens his shop and buys the Wanderer's staff.
+if (seated)
+{
+    player.transform.position = beedle.transform.position + beedle.transform.forward;
+    player.Give("Coins", 1200);
+    Engine.Step();
+    player.Interact(beedle.gameObject, false, false);
+    Engine.Run(1f);
+    var rows = StoreGui.instance.m_listRoot.Cast<Transform>().ToList();
+    Console.WriteLine("Shop: " + string.Join(", ", rows.Select(r => r.Find("name").GetComponent<TMPro.TMP_Text>().text)));
+    int before = inventory.CountItems("$item_coins");
+    rows.First(r => r.Find("name").GetComponent<TMPro.TMP_Text>().text == "Wanderer's staff").GetComponent<UnityEngine.UI.Button>().Press();
+    StoreGui.instance.m_buyButton.Press();
+    Console.WriteLine($"Coins before {before}, after {inventory.CountItems("$item_coins")}; bought the staff: {inventory.GetAllItems().Any(i => i.m_dropPrefab.name == MerchantStaff.Name)}");
+}
+
+static class Hands
+{
+    internal static void Give(this Player player, string item, int amount)
+    {
+        var data = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.Clone();
+        data.m_stack = amount;
+        player.GetInventory().AddItem(data);
+    }
+}
