@@ -158,10 +158,10 @@ namespace TravelingMerchant.Tests
             Engine.Run(2f);
             Assert.Equal(0, arrival.ToastAnnouncements);
 
+            player.UnequipItem(tankard);
             Assert.True(Engine.Run(60f, () => World.Beedle().CurrentMotion == "SeatedIdle"));
             Engine.Run(2f);
             player.transform.position = Server.Active.GetVec3("tm.seat", Vector3.zero) + Vector3.back * 3f;
-            player.UnequipItem(tankard);
             player.StartEmote("toast");
             Engine.Run(1f);
             Assert.Equal(0, arrival.ToastAnnouncements);
