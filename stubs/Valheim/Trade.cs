@@ -152,8 +152,9 @@ public class Game : MonoBehaviour
     static Sprite Icon() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(.5f, .5f));
     static GameObject Prefab(string name, params Type[] components)
     {
-        var go = new GameObject(name, new[] { typeof(ZNetView) }.Concat(components).ToArray());
+        var go = new GameObject(name);
         go.transform.SetParent(shelf, false);
+        foreach (Type type in components.Prepend(typeof(ZNetView))) go.AddComponent(type);
         var model = GameObject.CreatePrimitive(PrimitiveType.Cube);
         model.name = "model"; model.transform.SetParent(go.transform, false);
         return go;
