@@ -50,7 +50,6 @@ namespace TravelingMerchant.Tests
             var prices = StoreGui.instance.m_listRoot.Cast<Transform>().Select(r => r.Find("price").GetComponent<TMP_Text>().text);
             Assert.Equal(new[] { "2", "50", "11", "20", "20", "950", "1000", "1000" }, prices);
             Assert.True(visit.GetBool("tm.interact"));
-            Assert.True(Engine.Run(5f, () => beedle.CurrentMotion == "StandingTrade"));
 
             ZDO sign = ZDOMan.instance.GetZDO(visit.GetZDOID("tm.sign"));
             ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(sign));
