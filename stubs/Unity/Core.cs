@@ -16,7 +16,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = ++nextId;
+        int id = ++nextId;
         internal bool destroyed;
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
@@ -36,13 +36,7 @@ namespace UnityEngine
         internal virtual void Release() => destroyed = true;
         public static void Destroy(Object o, float delay = 0) { if (o) Engine.Defer(o); }
         public static void DestroyImmediate(Object o, bool allowDestroyingAssets = false) { if (o) o.Release(); }
-        protected internal virtual Object CloneObject() { var copy = (Object)MemberwiseClone(); Engine.Track(copy); copy.RenewId(); return copy; }
-        void RenewId() => Unsafe.SetId(this, ++nextId);
-        static class Unsafe
-        {
-            static readonly FieldInfo idField = typeof(Object).GetField(nameof(id), BindingFlags.NonPublic | BindingFlags.Instance);
-            internal static void SetId(Object o, int value) => idField.SetValue(o, value);
-        }
+        protected internal virtual Object CloneObject() { var copy = (Object)MemberwiseClone(); copy.id = ++nextId; Engine.Track(copy); return copy; }
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, null);
@@ -120,7 +114,8 @@ namespace UnityEngine
             if (!this) return;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.Release();
             foreach (Component c in components.ToArray()) c.Release();
-            transformField.SetParent(null, false);
+            transformField.parentField?.children.Remove(transformField);
+            transformField.parentField = null;
             base.Release();
         }
     }

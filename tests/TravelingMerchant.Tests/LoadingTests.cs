@@ -44,6 +44,10 @@ namespace TravelingMerchant.Tests
             Assert.True(ObjectDB.instance.GetItemPrefab("TailwindBelt"));
             Assert.True(ObjectDB.instance.GetItemPrefab("TailwindCharm"));
             Assert.True(ObjectDB.instance.GetStatusEffect("NjordsFavor".GetStableHashCode()));
+
+            Assert.Contains(HarmonyLib.Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(StoreGui));
+            Engine.Reset();
+            Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Id));
         }
 
         [Theory]
