@@ -49,11 +49,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string name) { SourceName = name; }
-        public void LogInfo(object m) => Console.WriteLine($"[Info   :{SourceName}] {m}");
-        public void LogWarning(object m) => Console.WriteLine($"[Warning:{SourceName}] {m}");
-        public void LogError(object m) => Console.WriteLine($"[Error  :{SourceName}] {m}");
+        readonly string source;
+        public ManualLogSource(string name) { source = name; }
+        public void LogWarning(object m) => Console.WriteLine($"[Warning:{source}] {m}");
     }
 }
 
@@ -122,13 +120,12 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description) : base(file, section, key, defaultValue, description) => value = (T)Clamp(defaultValue);
         object Clamp(object v) => Description.AcceptableValues?.Clamp(v) ?? v;
         public T Value
         {
             get => value;
-            set { var clamped = (T)Clamp(value); if (Equals(clamped, this.value)) return; this.value = clamped; ConfigFile.Save(); SettingChanged?.Invoke(this, EventArgs.Empty); }
+            set { var clamped = (T)Clamp(value); if (Equals(clamped, this.value)) return; this.value = clamped; ConfigFile.Save(); }
         }
         public override object BoxedValue { get => value; set => Value = (T)value; }
     }
@@ -137,7 +134,6 @@ namespace BepInEx.Configuration
         readonly string path;
         readonly Dictionary<(string, string), string> stored = new();
         readonly List<ConfigEntryBase> entries = new();
-        public string ConfigFilePath => path;
         public ConfigFile(string path, bool saveOnInit)
         {
             this.path = path;

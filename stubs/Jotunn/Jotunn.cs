@@ -23,8 +23,7 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; } public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { EnforceModOnClients = level; EnforceSameVersion = strictness; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { }
     }
 }
 

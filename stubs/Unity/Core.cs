@@ -9,7 +9,6 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
@@ -20,7 +19,6 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public Object() => Engine.Track(this);
         public int GetInstanceID() => id;
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
@@ -98,7 +96,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer));
@@ -128,7 +125,6 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectField;
         public Transform transform => gameObjectField?.transformField;
         public override string name { get => gameObjectField?.name ?? ""; set { if (gameObjectField != null) gameObjectField.name = value; } }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
@@ -181,9 +177,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => parentField; set => SetParent(value, true); }
-        public Transform root => parentField ? parentField.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         internal IEnumerable<Transform> Walk() { yield return this; foreach (var c in children.ToList()) foreach (var t in c.Walk()) yield return t; }
         public void SetParent(Transform p, bool worldPositionStays = true)
@@ -244,14 +237,10 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = .02f;
         public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
     {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine("Warning: " + m);
-        public static void LogError(object m) => Console.Error.WriteLine("Error: " + m);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 
@@ -316,7 +305,6 @@ namespace UnityEngine
             Time.deltaTime = delta * Time.timeScale;
             Time.time += Time.deltaTime;
             Time.realtimeSinceStartup += delta;
-            Time.frameCount++;
             foreach (var b in Running()) if (b && b.isActiveAndEnabled && started.Add(b)) Send(b, "Start");
             foreach (var b in Running()) if (b && b.isActiveAndEnabled) Send(b, "FixedUpdate");
             foreach (var b in Running()) if (b && b.isActiveAndEnabled) Send(b, "Update");

@@ -25,7 +25,6 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0, 0, 1);
         public static Vector3 back => new Vector3(0, 0, -1);
         public static Vector3 right => new Vector3(1, 0, 0);
-        public static Vector3 left => new Vector3(-1, 0, 0);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -132,7 +131,6 @@ namespace UnityEngine
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { t = b.t * a.t };
         public Matrix4x4 inverse { get { SN.Matrix4x4.Invert(t, out var i); return new Matrix4x4 { t = i }; } }
         public Vector3 MultiplyPoint3x4(Vector3 v) => Vector3.From(SN.Vector3.Transform(v.N, t));
-        public Vector3 MultiplyPoint(Vector3 v) => MultiplyPoint3x4(v);
     }
 
     public struct Color

@@ -50,15 +50,12 @@ namespace UnityEngine
         Color[] pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public class Material : Object
@@ -77,16 +74,13 @@ namespace UnityEngine
             keywords = new(source.keywords); floats = new(source.floats);
         }
         public void EnableKeyword(string k) => keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public void SetFloat(string n, float v) => floats[n] = v;
-        public float GetFloat(string n) => floats.TryGetValue(n, out float v) ? v : 0;
     }
 
     public class MaterialPropertyBlock
     {
         readonly Dictionary<int, Color> colors = new();
         public void SetColor(int id, Color c) => colors[id] = c;
-        public Color GetColor(int id) => colors.TryGetValue(id, out var c) ? c : default;
     }
 
     public class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }

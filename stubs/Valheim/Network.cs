@@ -40,7 +40,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public uint ID { get; }
     public ZDOID(long user, uint id) { UserID = user; ID = id; }
     public static ZDOID None => default;
-    public bool IsNone() => this == None;
     public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
     public bool Equals(ZDOID o) => this == o;
@@ -67,7 +66,6 @@ public class ZDO
     public void SetPosition(Vector3 p) => position = p;
     public Quaternion GetRotation() => rotation;
     public void SetRotation(Quaternion r) => rotation = r;
-    public long GetOwner() => owner;
     public void SetOwner(long id) => owner = id;
     public bool IsOwner() => owner == ZDOMan.GetSessionID();
     T Get<T>(int key, T fallback) => values.TryGetValue(key, out var v) && v is T t ? t : fallback;
@@ -140,31 +138,15 @@ public class ZPackage
     public ZPackage(byte[] data) : this() { writer.Write(data); writer.Flush(); stream.Position = 0; }
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
     public int GetPos() => (int)stream.Position;
-    public void SetPos(int pos) => stream.Position = pos;
-    public int Size() => (int)stream.Length;
     public void Write(int v) => writer.Write(v);
-    public void Write(uint v) => writer.Write(v);
-    public void Write(long v) => writer.Write(v);
-    public void Write(float v) => writer.Write(v);
-    public void Write(double v) => writer.Write(v);
     public void Write(bool v) => writer.Write(v);
     public void Write(string v) => writer.Write(v ?? "");
-    public void Write(byte[] v) { writer.Write(v.Length); writer.Write(v); }
-    public void Write(ZPackage p) => Write(p.GetArray());
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
-    public void Write(Quaternion q) { writer.Write(q.x); writer.Write(q.y); writer.Write(q.z); writer.Write(q.w); }
     public void Write(ZDOID id) { writer.Write(id.UserID); writer.Write(id.ID); }
     public int ReadInt() => reader.ReadInt32();
-    public uint ReadUInt() => reader.ReadUInt32();
-    public long ReadLong() => reader.ReadInt64();
-    public float ReadSingle() => reader.ReadSingle();
-    public double ReadDouble() => reader.ReadDouble();
     public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
-    public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
 }
 
@@ -188,7 +170,7 @@ public class ZNetPeer { public long m_uid; public ZDOID m_characterID; }
 
 public class ZNet : MonoBehaviour
 {
-    public struct PlayerInfo { public string m_name; public ZDOID m_characterID; public Vector3 m_position; }
+    public struct PlayerInfo { public ZDOID m_characterID; }
     public static ZNet instance;
     double m_netTime;
     readonly List<ZNetPeer> m_peers = new();
@@ -197,7 +179,6 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
     public bool IsServer() => true;
-    public bool IsDedicated() => false;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => null;
     public ZDOID LocalPlayerCharacterID => Player.m_localPlayer && Player.m_localPlayer.GetComponent<ZNetView>().IsValid() ? Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().m_uid : ZDOID.None;
@@ -205,7 +186,7 @@ public class ZNet : MonoBehaviour
     {
         var list = new List<PlayerInfo>();
         if (LocalPlayerCharacterID != ZDOID.None)
-            list.Add(new PlayerInfo { m_name = Player.m_localPlayer.GetPlayerName(), m_characterID = LocalPlayerCharacterID, m_position = Player.m_localPlayer.transform.position });
+            list.Add(new PlayerInfo { m_characterID = LocalPlayerCharacterID });
         return list;
     }
 }
@@ -231,7 +212,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 }
 

@@ -207,7 +207,6 @@ public class Game : MonoBehaviour
         sign.GetComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "wood", mainTexture = new Texture2D(8, 8) };
         var text = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI));
         text.transform.SetParent(sign.transform, false);
-        sign.GetComponent<Sign>().m_textWidget = text.GetComponent<TMP_Text>();
         var chest = Prefab("piece_chest_wood", typeof(Piece), typeof(Container));
         chest.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 10 } };
         hammer.m_buildPieces.m_pieces.AddRange(new[] { sign, chest });

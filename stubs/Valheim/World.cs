@@ -39,7 +39,6 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
     public bool GetGroundHeight(Vector3 p, out float height) { height = m_groundHeight(p); return true; }
 }
 
@@ -147,7 +146,7 @@ public class Piece : MonoBehaviour
     public Requirement[] m_resources = Array.Empty<Requirement>();
 }
 public class PieceTable : ScriptableObject { public List<GameObject> m_pieces = new(); }
-public class Sign : MonoBehaviour { public TMP_Text m_textWidget; }
+public class Sign : MonoBehaviour { }
 public class Fireplace : MonoBehaviour { }
 public class UITooltip : MonoBehaviour { }
 public class MeleeWeaponTrail : MonoBehaviour { }
