@@ -27,8 +27,8 @@ namespace TravelingMerchant.Tests
         public void HeWalksReachesForHisTraySitsTradesStandingAndWalksOff()
         {
             Player player = World.Start();
-            GameObject sign = player.PlaceSign(new Vector3(0, 0, 6));
-            Assert.True(Engine.Run(10f, () => World.Beedle()));
+            GameObject sign = player.Summon();
+            Engine.Step();
             MerchantBody beedle = World.Beedle();
             Transform ankle = beedle.GetComponentsInChildren<Transform>().First(t => t.name == "Ankle_L");
             var motions = new List<string>(); var strides = new HashSet<int>();
@@ -145,8 +145,7 @@ namespace TravelingMerchant.Tests
             Player player = World.Start(folder);
             player.Give("Coins", 100);
             ZoneSystem.instance.SetGlobalKey(MerchantEconomy.Key("Wood"));
-            player.PlaceSign(new Vector3(0, 0, 6));
-            Assert.True(Engine.Run(10f, () => World.Beedle()));
+            player.Summon();
             Engine.Step();
             MerchantBody beedle = World.Beedle();
             var audio = beedle.GetComponent<MerchantAudio>();

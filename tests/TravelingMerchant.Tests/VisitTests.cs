@@ -85,8 +85,7 @@ namespace TravelingMerchant.Tests
         public void HeWalksAtHisSpeedRestocksDailyAndLeavesWhenTheSignIsDestroyed()
         {
             Player player = World.Start();
-            GameObject sign = player.PlaceSign(new Vector3(0, 0, 6));
-            Assert.True(Engine.Run(10f, () => Server.Active != null));
+            GameObject sign = player.Summon();
             ZDO visit = Server.Active;
             Engine.Run(10f);
             float walked = (float)(Server.Now - visit.GetFloat("tm.start")) * visit.GetFloat("tm.speed");
@@ -111,8 +110,7 @@ namespace TravelingMerchant.Tests
         public void HeTurnsBackAtOnceWhenTheSignGoesWhileHeWalksIn()
         {
             Player player = World.Start();
-            GameObject sign = player.PlaceSign(new Vector3(0, 0, 6));
-            Assert.True(Engine.Run(10f, () => Server.Active != null));
+            GameObject sign = player.Summon();
             ZDO visit = Server.Active;
             Engine.Run(5f);
             Vector3 seat = visit.GetVec3("tm.seat", Vector3.zero), reached = visit.GetPosition();
@@ -137,8 +135,7 @@ namespace TravelingMerchant.Tests
             Assert.True(Vector3.Distance(hello.m_position, Server.Active.GetVec3("tm.home", Vector3.zero) + Vector3.up * 2f) < .01f);
 
             player = World.Start();
-            player.PlaceSign(new Vector3(0, 0, 6));
-            Assert.True(Engine.Run(10f, () => Server.Active != null));
+            player.Summon();
             player.transform.position = new Vector3(0, 0, -150);
             Engine.Run(12f);
             Assert.Empty(Chat.instance.m_chatBuffer);
@@ -150,8 +147,7 @@ namespace TravelingMerchant.Tests
             Player player = World.Start();
             player.Give("Tankard", 1);
             ItemDrop.ItemData tankard = player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "Tankard");
-            player.PlaceSign(new Vector3(0, 0, 6));
-            Assert.True(Engine.Run(10f, () => Server.Active != null));
+            player.Summon();
             var arrival = World.Beedle().GetComponent<MerchantArrival>();
             player.EquipItem(tankard);
             player.StartEmote("toast");
@@ -184,8 +180,7 @@ namespace TravelingMerchant.Tests
         public void AfterAVisitBeedleRestsForRestDaysBetweenVisits()
         {
             Player player = World.Start();
-            GameObject sign = player.PlaceSign(new Vector3(0, 0, 6));
-            Assert.True(Engine.Run(10f, () => Server.Active != null));
+            GameObject sign = player.Summon();
             Engine.Run(2f);
             sign.GetComponent<ZNetView>().Destroy();
             Assert.True(Engine.Run(60f, () => Server.Active == null));

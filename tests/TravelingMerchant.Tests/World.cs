@@ -42,10 +42,18 @@ namespace TravelingMerchant.Tests
 
         internal static MerchantBody Beedle() => UnityEngine.Object.FindFirstObjectByType<MerchantBody>();
 
-        /// <summary>Places a sign in front of the player and runs until Beedle sits on his seat.</summary>
+        /// <summary>Places a sign in front of the player and runs until the server starts Beedle's visit.</summary>
+        internal static GameObject Summon(this Player player)
+        {
+            GameObject sign = player.PlaceSign(player.transform.position + Vector3.forward * 6f);
+            Assert.True(Engine.Run(10f, () => Server.Active != null), "No visit started");
+            return sign;
+        }
+
+        /// <summary>Summons Beedle and runs until he sits on his seat.</summary>
         internal static MerchantBody Invite(this Player player)
         {
-            player.PlaceSign(player.transform.position + Vector3.forward * 6f);
+            player.Summon();
             Assert.True(Engine.Run(120f, () => Beedle() && Beedle().CurrentMotion == "SeatedIdle"), "Beedle never sat down");
             return Beedle();
         }
