@@ -82,7 +82,6 @@ public static class MerchantEconomy
         resource = Resource(resource);
         if (resource == "BeltStrength") return 950;
         if (IsGear(resource)) return 1000;
-        if (WoodBundle(resource)) return 2;
         if (IsSeed(resource)) return 5;
         if (IsMeat(resource))
         {

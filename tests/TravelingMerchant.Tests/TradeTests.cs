@@ -49,6 +49,7 @@ namespace TravelingMerchant.Tests
             Assert.Equal(new[] { "$item_wood", "$item_wood ×25", "$item_deerhide <color=#eac36a>Sale</color>", "$item_tin (30 left)", "$item_tinore", "$item_beltstrength", "Njord's Belt", "Wanderer's staff" }, Labels());
             var prices = StoreGui.instance.m_listRoot.Cast<Transform>().Select(r => r.Find("price").GetComponent<TMP_Text>().text);
             Assert.Equal(new[] { "2", "50", "11", "20", "20", "950", "1000", "1000" }, prices);
+            Assert.Equal(new[] { 2, 2, 5, 5 }, new[] { "Wood", "RoundLog", "YggdrasilWood", "Blackwood" }.Select(MerchantEconomy.Price));
             Assert.True(visit.GetBool("tm.interact"));
 
             ZDO sign = ZDOMan.instance.GetZDO(visit.GetZDOID("tm.sign"));
