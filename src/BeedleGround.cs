@@ -49,16 +49,16 @@ namespace TravelingMerchant
 
         internal static List<Vector3> Seats(ZDO sign, Vector3 anchor)
         {
-            List<(Vector3 point, float score)> c = new List<(Vector3, float)>();
+            List<(Vector3 point, float score)> candidates = new List<(Vector3, float)>();
             Fireplace[] fires = Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None);
             for (int r = 0; r < 3; r++) for (int a = 0; a < 8; a++)
             {
                 Vector3 point = sign.GetPosition() + sign.GetRotation() * Quaternion.Euler(0, a * 45f, 0) * Vector3.forward * (2.5f + r);
                 if (Vector3.Distance(point, anchor) < 2.2f || fires.Any((Fireplace f) => Vector3.Distance(point, f.transform.position) < 2.2f)) continue;
                 Quaternion face = Facing(point, anchor, sign.GetRotation());
-                if (Flat(point, face, out Vector3 g, out float s) && MerchantNavigation.Clear(g, g)) c.Add((g, s * 20f + r * 0.2f + a * 0.003f));
+                if (Flat(point, face, out Vector3 g, out float s) && MerchantNavigation.Clear(g, g)) candidates.Add((g, s * 20f + r * 0.2f + a * 0.003f));
             }
-            return c.OrderBy((x) => x.score).Select((x) => x.point).ToList();
+            return candidates.OrderBy((x) => x.score).Select((x) => x.point).ToList();
         }
     }
 }

@@ -80,23 +80,23 @@ namespace TravelingMerchant
             rotations = bones.Select(t => t.localRotation).ToArray();
             rig = bones.GroupBy(t => t.name).ToDictionary(g => g.Key, g => g.First());
             var pack = model.GetComponentsInChildren<SkinnedMeshRenderer>().First(x => x.name == "Flyer__Mt_BackPack_02");
-            var triangle = pack.sharedMesh;
-            var triangleWeights = triangle.boneWeights;
-            var triangleVertices = triangle.vertices;
-            var triangleBinds = triangle.bindposes;
+            var clothMesh = pack.sharedMesh;
+            var clothWeights = clothMesh.boneWeights;
+            var clothVertices = clothMesh.vertices;
+            var clothBinds = clothMesh.bindposes;
             var top = new List<ContactPoint>();
-            for (var index = 0; index < triangleWeights.Length; index++)
+            for (var index = 0; index < clothWeights.Length; index++)
             {
-                if (pack.bones[triangleWeights[index].boneIndex0].name == "TableTop" && triangleWeights[index].weight0 > .6f)
-                    top.Add(new ContactPoint(pack, triangleVertices[index], triangleWeights[index], triangleBinds));
+                if (pack.bones[clothWeights[index].boneIndex0].name == "TableTop" && clothWeights[index].weight0 > .6f)
+                    top.Add(new ContactPoint(pack, clothVertices[index], clothWeights[index], clothBinds));
             }
             var local = top.Select(x => host.InverseTransformDirection(x.World - rig["TableTop"].position)).ToArray();
             var centerY = local.Average(x => x.y);
             var centerZ = local.Average(x => x.z);
-            var xx = local.Sum(x => (x.y - centerY) * (x.y - centerY));
+            var yy = local.Sum(x => (x.y - centerY) * (x.y - centerY));
             var zz = local.Sum(x => (x.z - centerZ) * (x.z - centerZ));
             var yz = local.Sum(x => (x.y - centerY) * (x.z - centerZ));
-            var roll = .5f * Mathf.Atan2(2f * yz, zz - xx) * Mathf.Rad2Deg;
+            var roll = .5f * Mathf.Atan2(2f * yz, zz - yy) * Mathf.Rad2Deg;
             var correction = Quaternion.AngleAxis(roll, Vector3.right);
             tableNormalLocal = Quaternion.Inverse(rig["TableTop"].rotation) * host.rotation * (Quaternion.AngleAxis(-roll, Vector3.right) * Vector3.up);
             tableFrame = correction * Quaternion.Inverse(host.rotation) * rig["TableTop"].rotation;
@@ -111,47 +111,46 @@ namespace TravelingMerchant
             var backPack = model.GetComponentsInChildren<SkinnedMeshRenderer>().First(s => s.name == "Base_1__Mt_BackPack");
             packBottom = Bottom(backPack, n => n.StartsWith("BackPack", StringComparison.Ordinal));
 
-            var packSkin = backPack;
-            var packMesh = packSkin.sharedMesh;
+            var packMesh = backPack.sharedMesh;
             var packWeights = packMesh.boneWeights;
             var packTriangles = packMesh.triangles;
             bool UsesTable(int vertex)
             {
                 var weight = packWeights[vertex];
-                return weight.weight0 > .02f && packSkin.bones[weight.boneIndex0].name == "TableTop" ||
-                    weight.weight1 > .02f && packSkin.bones[weight.boneIndex1].name == "TableTop" ||
-                    weight.weight2 > .02f && packSkin.bones[weight.boneIndex2].name == "TableTop" ||
-                    weight.weight3 > .02f && packSkin.bones[weight.boneIndex3].name == "TableTop";
+                return weight.weight0 > .02f && backPack.bones[weight.boneIndex0].name == "TableTop" ||
+                    weight.weight1 > .02f && backPack.bones[weight.boneIndex1].name == "TableTop" ||
+                    weight.weight2 > .02f && backPack.bones[weight.boneIndex2].name == "TableTop" ||
+                    weight.weight3 > .02f && backPack.bones[weight.boneIndex3].name == "TableTop";
             }
-            var tangeny = new List<int>();
-            var top5 = new List<int>();
+            var bodyTriangles = new List<int>();
+            var trayTriangles = new List<int>();
             for (var index = 0; index < packTriangles.Length; index += 3)
             {
                 var wood = UsesTable(packTriangles[index]) ||
                     UsesTable(packTriangles[index + 1]) ||
                     UsesTable(packTriangles[index + 2]);
-                var target = wood ? top5 : tangeny;
+                var target = wood ? trayTriangles : bodyTriangles;
                 target.Add(packTriangles[index]);
                 target.Add(packTriangles[index + 1]);
                 target.Add(packTriangles[index + 2]);
             }
             var staticBodyMesh = UnityEngine.Object.Instantiate(packMesh);
-            staticBodyMesh.triangles = tangeny.ToArray();
-            packSkin.sharedMesh = staticBodyMesh;
+            staticBodyMesh.triangles = bodyTriangles.ToArray();
+            backPack.sharedMesh = staticBodyMesh;
             bodyRenderMesh = staticBodyMesh;
 
             var staticTrayMesh = UnityEngine.Object.Instantiate(packMesh);
-            staticTrayMesh.triangles = top5.ToArray();
+            staticTrayMesh.triangles = trayTriangles.ToArray();
             trayRenderMesh = staticTrayMesh;
             var trayFrame = new GameObject("BeedleTrayFrame");
-            trayFrame.layer = packSkin.gameObject.layer;
-            trayFrame.transform.SetParent(packSkin.transform, false);
+            trayFrame.layer = backPack.gameObject.layer;
+            trayFrame.transform.SetParent(backPack.transform, false);
             tableWood = trayFrame.AddComponent<SkinnedMeshRenderer>();
             tableWood.sharedMesh = staticTrayMesh;
-            tableWood.bones = packSkin.bones;
-            tableWood.rootBone = packSkin.rootBone;
-            tableWood.sharedMaterials = packSkin.sharedMaterials;
-            tableWood.localBounds = packSkin.localBounds;
+            tableWood.bones = backPack.bones;
+            tableWood.rootBone = backPack.rootBone;
+            tableWood.sharedMaterials = backPack.sharedMaterials;
+            tableWood.localBounds = backPack.localBounds;
             tableWood.quality = SkinQuality.Bone4;
             tableWood.updateWhenOffscreen = true;
             for (var side = 0; side < 2; side++)
@@ -210,13 +209,13 @@ namespace TravelingMerchant
                 wasStance[side] = stance;
                 target.y = floor(target, host.position.y) + .006f + swingLift;
                 var ankle = rig["Ankle_" + suffix];
-                var knee = target + Vector3.up * ankleAboveSole[side];
-                var knee2 = host.position + host.right * (x * Mathf.Lerp(.16f, .42f, seated)) + host.forward * Mathf.Lerp(.9f, .28f, seated) + host.up * Mathf.Lerp(.4f, .1f, seated);
-                Solve(rig["Leg_1_" + suffix], rig["Leg_2_" + suffix], ankle, knee, knee2);
+                var ankleTarget = target + Vector3.up * ankleAboveSole[side];
+                var kneePole = host.position + host.right * (x * Mathf.Lerp(.16f, .42f, seated)) + host.forward * Mathf.Lerp(.9f, .28f, seated) + host.up * Mathf.Lerp(.4f, .1f, seated);
+                Solve(rig["Leg_1_" + suffix], rig["Leg_2_" + suffix], ankle, ankleTarget, kneePole);
                 FootRotation(side, suffix, seated);
                 var soleDrop = soles[side].Min(p => p.World.y);
-                knee.y += target.y - soleDrop;
-                Solve(rig["Leg_1_" + suffix], rig["Leg_2_" + suffix], ankle, knee, knee2);
+                ankleTarget.y += target.y - soleDrop;
+                Solve(rig["Leg_1_" + suffix], rig["Leg_2_" + suffix], ankle, ankleTarget, kneePole);
                 FootRotation(side, suffix, seated);
                 var solvedSole = soles[side].Min(p => p.World.y) - floor(target, host.position.y);
                 if (side == 0) LeftSole = solvedSole; else RightSole = solvedSole;
@@ -271,8 +270,8 @@ namespace TravelingMerchant
             }
 
             SpeechAmount = Mathf.Clamp01(frame.Speech);
-            var head = rig["Chin"];
-            head.rotation = Quaternion.AngleAxis(SpeechAmount * 13.5f, host.right) * head.rotation;
+            var chin = rig["Chin"];
+            chin.rotation = Quaternion.AngleAxis(SpeechAmount * 13.5f, host.right) * chin.rotation;
             rig["Lip_U"].position += host.up * (SpeechAmount * .0015f);
             BlinkAmount = Mathf.Clamp01(frame.Blink);
             foreach (var side in new[] { "L", "R" })

@@ -137,7 +137,7 @@ public sealed class BeetleSign : MonoBehaviour, Hoverable
         return;
       }
       if (Plugin.Diagnostics.Value)
-        Plugin.Instance.LoggerForServer("Beetle sign: waiting for a flat, accessible place to sit.");
+        Plugin.Instance.LogWarning("Beetle sign: waiting for a flat, accessible place to sit.");
     }
   }
   public string GetHoverName() => "Beedle's Beetle Sign";

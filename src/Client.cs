@@ -156,7 +156,7 @@ namespace TravelingMerchant
                 yield return request.SendWebRequest();
                 if (request.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
                 {
-                    Plugin.Instance.LoggerForServer("Could not load voice file: " + IO.Path.GetFileName(file));
+                    Plugin.Instance.LogWarning("Could not load voice file: " + IO.Path.GetFileName(file));
                     continue;
                 }
                 AudioClip clip = UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(request);
@@ -430,7 +430,7 @@ namespace TravelingMerchant
                         }
                 }
                 catch (Exception exc)
-                { Plugin.Instance.LoggerForServer("Skipped unreadable catalogue snapshot: " + exc.Message); }
+                { Plugin.Instance.LogWarning("Skipped unreadable catalogue snapshot: " + exc.Message); }
             }
             if (inventories.Count > 0)
                 return;

@@ -31,7 +31,7 @@ internal static class MerchantLegacyProgress {
                     ZoneSystem.instance.SetGlobalKey(Key(resource));
                     progress.Set("tm.harvest.count." + resource, Math.Max(Required(resource), progress.GetInt("tm.harvest.count." + resource, 0)));
                 }
-            } catch (Exception error) { Plugin.Instance.LoggerForServer("Skipped unreadable legacy chest: " + error.Message); }
+            } catch (Exception error) { Plugin.Instance.LogWarning("Skipped unreadable legacy chest: " + error.Message); }
         if (Unlocked("Copper") && Unlocked("Tin")) ZoneSystem.instance.SetGlobalKey(Key("Bronze"));
         if (pending.Count == 0) { progress.Set("tm.legacyImported", true); progress.Set("tm.legacySeedsImported", true); }
     }

@@ -209,7 +209,7 @@ public static class MerchantNavigation
             for (int i = 1; i < path.Count; i++)
                 if (!Clear(path[i - 1], path[i]))
                 { blocker = Blocker(path[i - 1], path[i]); break; }
-            Plugin.Instance.LoggerForServer($"Find: native={native} count={path.Count} clear={validRoute} start={start} end={end} blocker={blocker}");
+            Plugin.Instance.LogWarning($"Find: native={native} count={path.Count} clear={validRoute} start={start} end={end} blocker={blocker}");
         }
         return valid;
     }

@@ -40,7 +40,7 @@ internal static class MerchantSeating
             return false;
         Chair[] seats = prefab.GetComponentsInChildren<Chair>(true).Where(chair => !chair.m_inShip && chair.m_attachPoint).ToArray();
         if (Plugin.Diagnostics.Value)
-            Plugin.Instance.LoggerForServer($"Seat validation: prefab={prefab.name} count={seats.Length} player={playerPosition} root={furniture.GetPosition()} offsets=" + string.Join(";", seats.Select(chair => prefab.transform.InverseTransformPoint(chair.m_attachPoint.position).ToString())));
+            Plugin.Instance.LogWarning($"Seat validation: prefab={prefab.name} count={seats.Length} player={playerPosition} root={furniture.GetPosition()} offsets=" + string.Join(";", seats.Select(chair => prefab.transform.InverseTransformPoint(chair.m_attachPoint.position).ToString())));
         return seats.Any(chair => Vector3.Distance(furniture.GetPosition() + furniture.GetRotation() * prefab.transform.InverseTransformPoint(chair.m_attachPoint.position), playerPosition) < 2f);
     }
 }

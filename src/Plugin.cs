@@ -30,7 +30,7 @@ namespace TravelingMerchant
         internal static ConfigEntry<bool> Diagnostics;
         internal static bool Dedicated => Process.GetCurrentProcess().ProcessName.StartsWith("valheim_server", StringComparison.OrdinalIgnoreCase);
         internal static string[] Resources => MerchantEconomy.Stock;
-        internal void LoggerForServer(string message) => Logger.LogWarning(message);
+        internal void LogWarning(string message) => Logger.LogWarning(message);
         ObjectDB seedDB; int seedCatalogCount = -1; Harmony harmony; ZRoutedRpc rpc; float nextCamp;
         bool ownsWindGear;
         void Awake()

@@ -29,7 +29,7 @@ namespace TravelingMerchant {
                 int count = pkg.ReadInt();
                 ZDO player = PlayerFor(sender);
                 if (Plugin.Diagnostics.Value) {
-                    Plugin.Instance.LoggerForServer(
+                    Plugin.Instance.LogWarning(
                         "Beetle invitation: player=" + (player != null) + " sign=" + (sign != null) +
                         " count=" + count + " requested=" + requested);
                 }
@@ -49,7 +49,7 @@ namespace TravelingMerchant {
                 Quaternion rotation = BeedleGround.Facing(requested, sign.GetPosition(), sign.GetRotation());
                 Vector3 ground; float spread;
                 if (Plugin.Diagnostics.Value) {
-                    Plugin.Instance.LoggerForServer(
+                    Plugin.Instance.LogWarning(
                         "Beetle site: flat=" + BeedleGround.Flat(requested, rotation, out ground, out spread) +
                         " spread=" + spread + " end=" + route.Last() + " ground=" + ground + " distance=" +
                         Vector3.Distance(requested, sign.GetPosition()));
@@ -57,7 +57,7 @@ namespace TravelingMerchant {
                         foreach (RaycastHit probe in Physics.RaycastAll(
                             route.Last() + Vector3.up * 2f, Vector3.down, 8f, -1,
                             QueryTriggerInteraction.Ignore))
-                            Plugin.Instance.LoggerForServer("Floor probe: " + probe.collider.name + " y=" +
+                            Plugin.Instance.LogWarning("Floor probe: " + probe.collider.name + " y=" +
                                 probe.point.y + " layer=" + LayerMask.LayerToName(
                                     probe.collider.gameObject.layer) + " character=" +
                                 (probe.collider.GetComponentInParent<Character>() is {} character
@@ -70,7 +70,7 @@ namespace TravelingMerchant {
                     Mathf.Abs(route.Last().y - ground.y) > .4f) return;
                 float length = MerchantNavigation.Length(route);
                 if (Plugin.Diagnostics.Value)
-                    Plugin.Instance.LoggerForServer("Beetle route: length=" + length + " start=" +
+                    Plugin.Instance.LogWarning("Beetle route: length=" + length + " start=" +
                         Vector3.Distance(route[0], ground) + " clear=" +
                         MerchantNavigation.ClearRoute(route));
                 if (length < 5f || length > 140f || Vector3.Distance(route[0], ground) <
@@ -104,7 +104,7 @@ namespace TravelingMerchant {
                 Active.Set("tm.stockDay",
                     MerchantVisit.Evening(Now, EnvMan.instance.m_dayLengthSec));
             } catch (Exception x) {
-                Plugin.Instance.LoggerForServer("Rejected beetle-sign request: " + x.Message);
+                Plugin.Instance.LogWarning("Rejected beetle-sign request: " + x.Message);
             }
         }
         internal static double Now => ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0d;
@@ -232,9 +232,9 @@ namespace TravelingMerchant {
 
         private static void Conversation(long sender, ZPackage packet) {
             if (!ZNet.instance || !ZNet.instance.IsServer() || Active == null) return;
-            ZDOID message = packet.ReadZDOID();
+            ZDOID visit = packet.ReadZDOID();
             bool open = packet.ReadBool();
-            if (message != Active.m_uid) return;
+            if (visit != Active.m_uid) return;
             if (!open) { conversationLeases.Remove(sender); return; }
             ZDO player = PlayerFor(sender);
             if (player == null || Active.GetFloat("tm.leave") > 0 ||
@@ -295,7 +295,7 @@ namespace TravelingMerchant {
                 Progress.Set("tm.harvest.count." + name, total);
                 if (total >= required)
                     ZoneSystem.instance.SetGlobalKey(MerchantEconomy.Key(name));
-            } catch (Exception error) { Plugin.Instance.LoggerForServer(
+            } catch (Exception error) { Plugin.Instance.LogWarning(
                 "Rejected crafting discovery: " + error.Message); }
         }
         internal static bool IsOutdoorBonfire(Vector3 position) {
@@ -411,7 +411,7 @@ namespace TravelingMerchant {
                 leaving == 0 && !MerchantNavigation.Clear(path.Last(), Active.GetVec3("tm.seat", path.Last())))) {
                 if (!Active.GetBool("tm.paused")) {
                     if (Plugin.Diagnostics.Value)
-                        Plugin.Instance.LoggerForServer($"Blocked: from={Active.GetPosition()} to={position} age={age} departure={travel} walk={walk} route={path.Count} blocker={MerchantNavigation.Blocker(Active.GetPosition(), position)}");
+                        Plugin.Instance.LogWarning($"Blocked: from={Active.GetPosition()} to={position} age={age} departure={travel} walk={walk} route={path.Count} blocker={MerchantNavigation.Blocker(Active.GetPosition(), position)}");
                     Active.Set("tm.paused", true);
                     Active.Set("tm.waitStart", now);
                     Active.Set("tm.pausePosition", Active.GetPosition());
@@ -504,7 +504,7 @@ namespace TravelingMerchant {
         private static void Retreat(List<Vector3> path, float travelled) {
             if (Active == null) return;
             if (Plugin.Diagnostics.Value)
-                Plugin.Instance.LoggerForServer($"Retreat: travelled={travelled} position={Active.GetPosition()}");
+                Plugin.Instance.LogWarning($"Retreat: travelled={travelled} position={Active.GetPosition()}");
             Vector3 position = Active.GetPosition();
             List<Vector3> walked = ReadPoints(Active, "tm.trail");
             List<Vector3> traversed = MerchantNavigation.Traversed(path, travelled);
@@ -594,7 +594,7 @@ namespace TravelingMerchant {
                 if (MerchantEconomy.Unlocked("Copper") && MerchantEconomy.Unlocked("Tin"))
                     ZoneSystem.instance.SetGlobalKey(MerchantEconomy.Key("Bronze"));
                 Progress.Set("tm.seen", string.Join("|", collected));
-            } catch (Exception error) { Plugin.Instance.LoggerForServer(
+            } catch (Exception error) { Plugin.Instance.LogWarning(
                 "Rejected collection request: " + error.Message); }
         }
     }

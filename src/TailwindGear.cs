@@ -70,8 +70,8 @@ namespace TravelingMerchant.WindGear
                 var direction=AccessTools.Method(typeof(EnvMan),"GetWindDir");var intensity=AccessTools.Method(typeof(EnvMan),"GetWindIntensity");
                 foreach(var instruction in instructions)
                 {
-                    bool wind=instruction.Calls(direction),wind_intensity=instruction.Calls(intensity);
-                    if(wind||wind_intensity)
+                    bool wind=instruction.Calls(direction),windIntensity=instruction.Calls(intensity);
+                    if(wind||windIntensity)
                     {
                         var ship=new CodeInstruction(OpCodes.Ldarg_0);ship.labels.AddRange(instruction.labels);instruction.labels.Clear();ship.blocks.AddRange(instruction.blocks);instruction.blocks.Clear();
                         yield return ship;instruction.opcode=OpCodes.Call;
