@@ -16,7 +16,7 @@ Engine.Run(2f);
 
 Console.WriteLine("Loaded: " + string.Join(", ", Chainloader.PluginInfos.Values.Select(p => p.Metadata.Name + " " + p.Metadata.Version)));
 Console.WriteLine("Config: " + Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Id + ".cfg"));
-foreach (string name in new[] { Plugin.Merchant, Plugin.Record, MerchantStaff.Name, "BeedleBeetleSign", "TailwindBelt", "TailwindCharm" })
+foreach (string name in new[] { Plugin.Merchant, Plugin.Record, MerchantStaff.Name, BeetleSign.Name, "TailwindBelt", "TailwindCharm" })
 {
     GameObject prefab = ZNetScene.instance.GetPrefab(name);
     Console.WriteLine($"Registered {name}: " + (prefab ? string.Join(", ", prefab.GetComponents<Component>().Select(c => c.GetType().Name)) : "no"));
@@ -27,7 +27,7 @@ Console.WriteLine("Hammer pieces: " + string.Join(", ", ObjectDB.instance.GetIte
 var inventory = player.GetInventory();
 player.Give("Wood", 10);
 player.Give("Resin", 2);
-GameObject signPiece = ZNetScene.instance.GetPrefab("BeedleBeetleSign");
+GameObject signPiece = ZNetScene.instance.GetPrefab(BeetleSign.Name);
 player.PlacePiece(signPiece, player.transform.position + player.transform.forward * 6f, Quaternion.identity);
 MerchantBody beedle = null;
 bool seated = Engine.Run(120f, () => (beedle = UnityEngine.Object.FindFirstObjectByType<MerchantBody>()) && beedle.CurrentMotion == "SeatedIdle");

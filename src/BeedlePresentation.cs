@@ -93,7 +93,7 @@ internal sealed class BeedlePresentation
     bool paused = data.GetBool("tm.paused");
     float departAge = returning ? (float)(Server.Now - data.GetFloat("tm.leave")) - pause : 0f;
     float departure = abort
-      ? data.GetFloat("tm.returnDelay", 2.4f)
+      ? data.GetFloat("tm.returnDelay", MerchantVisit.FarewellSeconds)
       : MerchantMotion.DepartureFor(data);
     float age = activeAge - walk;
     bool walking = returning ? departAge >= departure : activeAge < walk;

@@ -435,7 +435,7 @@ namespace TravelingMerchant
             if (inventories.Count > 0)
                 return;
             foreach (var item in totals)
-                record.Set("tm.harvest.count." + item.Key, Math.Max(record.GetInt("tm.harvest.count." + item.Key, 0), item.Value));
+                record.Set(MerchantEconomy.CountPrefix + item.Key, Math.Max(record.GetInt(MerchantEconomy.CountPrefix + item.Key, 0), item.Value));
             Server.ReconcileProgress(record);
             record.Set("tm.supplyCatalogImported", true);
             totals.Clear();

@@ -71,7 +71,7 @@ public sealed class MerchantLanternMotion: MonoBehaviour {
         Body.mass = .35f;
         Body.useGravity = true;
         Body.isKinematic = true;
-        Body.linearDamping = HangerLength;
+        Body.linearDamping = .4f;
         Body.angularDamping = 1.2f;
         Body.centerOfMass = new(0, .11f, 0);
         Body.interpolation = RigidbodyInterpolation.Interpolate;

@@ -29,7 +29,7 @@ internal static class MerchantLegacyProgress {
                 import.Load(new(pending.Dequeue()));
                 foreach (ItemDrop.ItemData item in import.GetAllItems()) if (item.m_dropPrefab && item.m_stack > 0) { string resource = MerchantEconomy.Resource(item.m_dropPrefab.name); if (seedsOnly && !IsSeed(resource)) continue; if (!Tracked(resource) || Key(resource) == "" || resource == "Bronze") continue;
                     ZoneSystem.instance.SetGlobalKey(Key(resource));
-                    progress.Set("tm.harvest.count." + resource, Math.Max(Required(resource), progress.GetInt("tm.harvest.count." + resource, 0)));
+                    progress.Set(CountPrefix + resource, Math.Max(Required(resource), progress.GetInt(CountPrefix + resource, 0)));
                 }
             } catch (Exception error) { Plugin.Instance.LogWarning("Skipped unreadable legacy chest: " + error.Message); }
         if (Unlocked("Copper") && Unlocked("Tin")) ZoneSystem.instance.SetGlobalKey(Key("Bronze"));

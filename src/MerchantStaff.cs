@@ -45,7 +45,7 @@ public static class MerchantStaff
             model.name = "MerchantStaffModel";
             model.transform.localRotation = Quaternion.Euler(90, 0, 0);
             model.AddComponent<MerchantStaffPose>();
-            model.transform.localPosition = new(0, 0, -1.12f);
+            model.transform.localPosition = new(0, 0, -MerchantMotion.StaffGrip);
             Shader shader = Shader.Find("Custom/Creature") ?? Shader.Find("Standard");
             foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>())
                 renderer.sharedMaterials = renderer.sharedMaterials.Select(material =>
@@ -124,6 +124,6 @@ public sealed class MerchantStaffPose : MonoBehaviour
         forward.Normalize();
         Vector3 axis = (Vector3.up + forward * 0.08f).normalized;
         transform.rotation = Quaternion.FromToRotation(Vector3.up, axis) * Quaternion.LookRotation(-forward, Vector3.up);
-        transform.position = transform.parent.position - axis * 1.12f;
+        transform.position = transform.parent.position - axis * MerchantMotion.StaffGrip;
     }
 }

@@ -36,7 +36,7 @@ namespace TravelingMerchant {
                 if (sign == null || player == null || count < 2 || count > 128)
                     return;
                 if (count > 128 ||
-                    sign.GetPrefab() != "BeedleBeetleSign".GetStableHashCode() ||
+                    sign.GetPrefab() != BeetleSign.Name.GetStableHashCode() ||
                     Vector3.Distance(player.GetPosition(), sign.GetPosition()) > 64f) return;
                 List<Vector3> route = new List<Vector3>();
                 for (int index = 0; index < count; index++) {
@@ -81,8 +81,8 @@ namespace TravelingMerchant {
                 Vector3 direction = Vector3.ProjectOnPlane(sign.GetPosition() - ground, Vector3.up);
                 Quaternion face = direction.sqrMagnitude > .01f ? Quaternion.LookRotation(direction) : sign.GetRotation();
                 Active = ZDOMan.instance.CreateNewZDO(route[0],
-                    "TravelingMerchantNPC".GetStableHashCode());
-                Active.SetPrefab("TravelingMerchantNPC".GetStableHashCode());
+                    Plugin.Merchant.GetStableHashCode());
+                Active.SetPrefab(Plugin.Merchant.GetStableHashCode());
                 Active.Persistent = true;
                 Active.Distant = true;
                 Active.SetOwner(ZDOMan.GetSessionID());
@@ -175,7 +175,7 @@ namespace TravelingMerchant {
             }
             float travel = (float)(Now - leaving) - pause;
             float turn = data.GetBool("tm.abort")
-                ? data.GetFloat("tm.returnDelay", 2.4f) : MerchantMotion.DepartureFor(data);
+                ? data.GetFloat("tm.returnDelay", MerchantVisit.FarewellSeconds) : MerchantMotion.DepartureFor(data);
             if (leaving > 0 && travel > turn + walk + 2f) {
                 ZDOMan.instance.DestroyZDO(data);
                 Active = null;
@@ -291,8 +291,8 @@ namespace TravelingMerchant {
                 crafts[sender] = nonce;
                 int required = MerchantEconomy.Required(name);
                 int total = Math.Min(required,
-                    Progress.GetInt("tm.harvest.count." + name) + amount);
-                Progress.Set("tm.harvest.count." + name, total);
+                    Progress.GetInt(MerchantEconomy.CountPrefix + name) + amount);
+                Progress.Set(MerchantEconomy.CountPrefix + name, total);
                 if (total >= required)
                     ZoneSystem.instance.SetGlobalKey(MerchantEconomy.Key(name));
             } catch (Exception error) { Plugin.Instance.LogWarning(
@@ -330,18 +330,18 @@ namespace TravelingMerchant {
                 !EnvMan.instance || Time.time < nextTick) return;
             nextTick = Time.time + .2f;
             if (Progress == null) {
-                if (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("TravelingMerchantProgress", records, ref scanIndex)) return;
+                if (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.Record, records, ref scanIndex)) return;
                 Progress = records.FirstOrDefault();
                 if (Progress == null) {
                     Progress = ZDOMan.instance.CreateNewZDO(Vector3.zero,
-                        "TravelingMerchantProgress".GetStableHashCode());
-                    Progress.SetPrefab("TravelingMerchantProgress".GetStableHashCode());
+                        Plugin.Record.GetStableHashCode());
+                    Progress.SetPrefab(Plugin.Record.GetStableHashCode());
                     Progress.Persistent = true;
                 }
                 collected.UnionWith(Progress.GetString("tm.seen")
                     .Split(new [] {'|'}, StringSplitOptions.RemoveEmptyEntries));
                 var all = new List<ZDO>(); int scan = 0;
-                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("TravelingMerchantNPC", all, ref scan)) { }
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.Merchant, all, ref scan)) { }
                 Active = all.FirstOrDefault(z => z.GetBool("tm.beedle"));
                 foreach (ZDO stale in all.Where(z => z != Active)) ZDOMan.instance.DestroyZDO(stale);
                 ReconcileProgress(Progress);
@@ -384,7 +384,7 @@ namespace TravelingMerchant {
             if (path.Count < 2) { ZDOMan.instance.DestroyZDO(Active); Active = null; return; }
             float walk = Active.GetFloat("tm.walk");
             float turn = Active.GetBool("tm.abort")
-                ? Active.GetFloat("tm.returnDelay", 2.4f) : MerchantMotion.DepartureFor(Active);
+                ? Active.GetFloat("tm.returnDelay", MerchantVisit.FarewellSeconds) : MerchantMotion.DepartureFor(Active);
             float pause = Active.GetFloat("tm.pause");
             float age = (float)(Now - Active.GetFloat("tm.start")) - pause;
             float travel = (float)(Now - leaving) - pause;
@@ -429,7 +429,7 @@ namespace TravelingMerchant {
                                 ? turn : 12.4f + 2 * Active.GetFloat("tm.transfer"))
                             : Mathf.Max(0, age - delta);
                         Active.Set("tm.gaitOffset", Mathf.Repeat(changedDistance +
-                            Active.GetFloat("tm.gaitOffset"), 1.8f));
+                            Active.GetFloat("tm.gaitOffset"), MerchantMotion.WalkCycle));
                         if (leaving == 0) {
                             List<Vector3> walked = ReadPoints(Active, "tm.trail");
                             List<Vector3> traversed = MerchantNavigation.Traversed(path,
@@ -469,7 +469,7 @@ namespace TravelingMerchant {
         internal static void ReconcileProgress(ZDO progress) {
             foreach (string item in MerchantEconomy.Stock.Select(MerchantEconomy.Resource).Distinct()) {
                 if (item == "Bronze" || MerchantEconomy.Key(item) == "" ||
-                    progress.GetInt("tm.harvest.count." + item) < MerchantEconomy.Required(item)) continue;
+                    progress.GetInt(MerchantEconomy.CountPrefix + item) < MerchantEconomy.Required(item)) continue;
                 ZoneSystem.instance.SetGlobalKey(MerchantEconomy.Key(item));
             }
             if (MerchantEconomy.Unlocked("Copper") && MerchantEconomy.Unlocked("Tin"))
@@ -518,7 +518,7 @@ namespace TravelingMerchant {
             if (walked.Count < 2) { ZDOMan.instance.DestroyZDO(Active); Active = null; return; }
             ReplaceRoute(Active, walked);
             Active.Set("tm.abort", true);
-            Active.Set("tm.returnDelay", 2.4f);
+            Active.Set("tm.returnDelay", MerchantVisit.FarewellSeconds);
             Active.Set("tm.leave", (float)Now);
             Active.Set("tm.pause", 0f);
             Active.Set("tm.paused", false);
@@ -539,7 +539,7 @@ namespace TravelingMerchant {
                 if (ready && player.GetString(ZDOVars.s_emote) == "toast" &&
                     (item == "Tankard".GetStableHashCode() || item == "TankardAnniversary".GetStableHashCode()) &&
                     Vector3.Distance(player.GetPosition(), Active.GetVec3("tm.seat", Active.GetPosition())) <= 8f &&
-                    Now - Active.GetFloat("tm.toast", -100f) >= 5)
+                    Now - Active.GetFloat("tm.toast", -100f) >= MerchantMotion.ToastSeconds)
                 { emotes[player.m_uid] = emote; Active.Set("tm.toast", (float)(Now + .3)); }
             }
         }
@@ -584,11 +584,11 @@ namespace TravelingMerchant {
                 name = MerchantEconomy.Resource(name);
                 int required = MerchantEconomy.Required(name);
                 if (MerchantEconomy.Key(name) == "" ||
-                    Progress.GetInt("tm.harvest.count." + name) >= required) return;
+                    Progress.GetInt(MerchantEconomy.CountPrefix + name) >= required) return;
                 string identity = id.ToString();
                 if (id == ZDOID.None || !collected.Add(identity)) return;
-                int total = Math.Min(required, Progress.GetInt("tm.harvest.count." + name) + amount);
-                Progress.Set("tm.harvest.count." + name, total);
+                int total = Math.Min(required, Progress.GetInt(MerchantEconomy.CountPrefix + name) + amount);
+                Progress.Set(MerchantEconomy.CountPrefix + name, total);
                 if (total >= required)
                     ZoneSystem.instance.SetGlobalKey(MerchantEconomy.Key(name));
                 if (MerchantEconomy.Unlocked("Copper") && MerchantEconomy.Unlocked("Tin"))

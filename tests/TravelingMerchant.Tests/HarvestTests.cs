@@ -6,7 +6,7 @@ namespace TravelingMerchant.Tests
 {
     public class HarvestTests
     {
-        static int Counted(string resource) => Server.Progress.GetInt("tm.harvest.count." + resource);
+        static int Counted(string resource) => Server.Progress.GetInt(MerchantEconomy.CountPrefix + resource);
         static bool Unlocked(string resource) => ZoneSystem.instance.GetGlobalKey(MerchantEconomy.Key(resource));
 
         static ItemDrop[] Mine(Player player, string rock)
