@@ -120,11 +120,9 @@ internal sealed class BeedlePresentation
     else if (paused)
       point = data.GetVec3("tm.pausePosition", data.GetPosition());
     point.y = BeedleGround.Height(point, point.y);
-    Vector3 startedFrom = host.position;
-    Vector3 destination = point;
     float visualSmoothing = 1f - Mathf.Exp(-Time.deltaTime * 12f);
-    Vector3 next = Vector3.Lerp(startedFrom, destination, visualSmoothing);
-    next.y = BeedleGround.Height(next, destination.y);
+    Vector3 next = Vector3.Lerp(host.position, point, visualSmoothing);
+    next.y = BeedleGround.Height(next, point.y);
     host.position = next;
     if (tangent.sqrMagnitude > .001f)
       host.rotation = Quaternion.Slerp(host.rotation,

@@ -51,7 +51,7 @@ public sealed class BeetleSign : MonoBehaviour, Hoverable
     foreach (BoxCollider collider in original.GetComponents<BoxCollider>())
       collider.center += Vector3.up * 1.1f;
     Material wood = sign.GetComponentsInChildren<MeshRenderer>(true)
-      .First(r => (bool)r.sharedMaterial).sharedMaterial;
+      .First(r => r.sharedMaterial).sharedMaterial;
     GameObject post = GameObject.CreatePrimitive(PrimitiveType.Cube);
     post.name = "BeetleSignPost";
     post.layer = original.layer;

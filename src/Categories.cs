@@ -22,8 +22,8 @@ internal static class MerchantCategories
     private static GameObject panel;
     private static string selected = "All";
     private static Trader current;
-    private static UnityEngine.UI.Button musicButton;
-    private static UnityEngine.UI.Button voiceButton;
+    private static Button musicButton;
+    private static Button voiceButton;
     private static readonly List<Button> buttons = new();
 
     [HarmonyPatch(typeof(StoreGui), nameof(StoreGui.FillList))]
@@ -110,7 +110,7 @@ internal static class MerchantCategories
             var label = button.GetComponentInChildren<TMP_Text>();
             if (label) { label.text = name; label.fontSize = 19; label.enableAutoSizing = true; label.fontSizeMin = 14; label.fontSizeMax = 19; }
             foreach (var tooltip in button.GetComponentsInChildren<UITooltip>()) tooltip.enabled = false;
-            button.navigation = new Navigation { mode = UnityEngine.UI.Navigation.Mode.Automatic };
+            button.navigation = new Navigation { mode = Navigation.Mode.Automatic };
             button.onClick.AddListener(() => Select(gui, name));
             buttons.Add(button);
         }
@@ -138,7 +138,7 @@ internal static class MerchantCategories
         if (voiceButton) voiceButton.GetComponentInChildren<TMP_Text>().text = "Voice: " + (Plugin.MuteVoice.Value ? "OFF" : "ON");
     }
 
-    private static Button MakeToggle(StoreGui gui, string name, int index, System.Action action)
+    private static Button MakeToggle(StoreGui gui, string name, int index, Action action)
     {
         var button = UnityEngine.Object.Instantiate(gui.m_buyButton, panel.transform, false);
         button.name = name;

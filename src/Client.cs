@@ -3,8 +3,10 @@ using HarmonyLib;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.Networking;
 using IO = System.IO;
 using Random = UnityEngine.Random;
 
@@ -18,15 +20,15 @@ namespace TravelingMerchant
         private const float SpeechWindow = 0.02f;
         private static readonly System.Reflection.MethodInfo ReadClipSamples = typeof(AudioClip).GetMethod("GetData", new[] { typeof(float[]), typeof(int) });
         private static AssetBundle voiceAssets;
-        private readonly System.Collections.Generic.Dictionary<AudioClip, float[]> speechEnvelopes = new System.Collections.Generic.Dictionary<AudioClip, float[]>();
+        private readonly Dictionary<AudioClip, float[]> speechEnvelopes = new Dictionary<AudioClip, float[]>();
         public static float Duck { get; private set; }
         public static float Proximity(float distance) =>
             1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.8f, 3.5f, distance));
         private AudioSource voice;
         private readonly AudioSource[] music = new AudioSource[2];
         private readonly bool[] active = new bool[2];
-        private readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<AudioClip>> voices =
-            new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<AudioClip>>();
+        private readonly Dictionary<string, List<AudioClip>> voices =
+            new Dictionary<string, List<AudioClip>>();
         private ZNetView view;
         private float lastTrade = -100f, lastPurchase, lastDistance = 100, lastFarewell = -100f;
         private bool arrivalChecked, voicesReady, farewellArmed, departed;
@@ -130,7 +132,7 @@ namespace TravelingMerchant
             {
                 using var resource = typeof(Plugin).Assembly.GetManifestResourceStream("TravelingMerchant.BeedleVoices")
                     ?? throw new InvalidOperationException("Missing Beedle voices");
-                using var raw = new System.IO.MemoryStream();
+                using var raw = new IO.MemoryStream();
                 resource.CopyTo(raw);
                 voiceAssets = AssetBundle.LoadFromMemory(raw.ToArray());
             }
@@ -138,7 +140,7 @@ namespace TravelingMerchant
             {
                 AudioClip clip = voiceAssets.LoadAsset<AudioClip>("Assets/BeedleVoices/" + cue + ".mp3");
                 if (!clip) throw new InvalidOperationException("Missing voice " + cue);
-                voices[cue] = new System.Collections.Generic.List<AudioClip> { clip };
+                voices[cue] = new List<AudioClip> { clip };
                 CacheSpeech(clip);
             }
             voicesReady = true;
@@ -151,18 +153,18 @@ namespace TravelingMerchant
                 string cue = stem.Split('-', '_')[0].ToLowerInvariant();
                 if (cue != "arrival" && cue != "greeting" && cue != "purchase" && cue != "farewell")
                     continue;
-                using UnityEngine.Networking.UnityWebRequest request = UnityEngine.Networking.UnityWebRequestMultimedia
+                using UnityWebRequest request = UnityWebRequestMultimedia
                     .GetAudioClip(new Uri(file).AbsoluteUri, AudioType.WAV);
                 yield return request.SendWebRequest();
-                if (request.result != UnityEngine.Networking.UnityWebRequest.Result.Success)
+                if (request.result != UnityWebRequest.Result.Success)
                 {
                     Plugin.Instance.LogWarning("Could not load voice file: " + IO.Path.GetFileName(file));
                     continue;
                 }
-                AudioClip clip = UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(request);
+                AudioClip clip = DownloadHandlerAudioClip.GetContent(request);
                 if (!clip) continue;
                 if (!voices.TryGetValue(cue, out var clips))
-                    voices[cue] = clips = new System.Collections.Generic.List<AudioClip>();
+                    voices[cue] = clips = new List<AudioClip>();
                 clips.Add(clip);
                 CacheSpeech(clip);
             }
@@ -270,8 +272,8 @@ namespace TravelingMerchant
     [HarmonyPatch(typeof(MusicMan), "UpdateMusic")]
     internal static class MerchantMusicDuck
     {
-        private static readonly HarmonyLib.AccessTools.FieldRef<MusicMan, AudioSource> Source =
-            HarmonyLib.AccessTools.FieldRefAccess<MusicMan, AudioSource>("m_musicSource");
+        private static readonly AccessTools.FieldRef<MusicMan, AudioSource> Source =
+            AccessTools.FieldRefAccess<MusicMan, AudioSource>("m_musicSource");
         private static MusicMan last;
         private static float unducked;
         private static void Prefix(MusicMan __instance)
@@ -289,8 +291,8 @@ namespace TravelingMerchant
 
     public sealed class MerchantBody : MonoBehaviour, Hoverable, Interactable
     {
-        private readonly System.Collections.Generic.Dictionary<string, Trader.TradeItem> stock =
-            new System.Collections.Generic.Dictionary<string, Trader.TradeItem>();
+        private readonly Dictionary<string, Trader.TradeItem> stock =
+            new Dictionary<string, Trader.TradeItem>();
         private ZNetView view;
         private ZDO Data => view && view.IsValid() ? view.GetZDO() : null;
         internal ZDO VisitData => Data;
@@ -388,8 +390,8 @@ namespace TravelingMerchant
 
     internal static class MerchantCatalogMigration
     {
-        private static readonly System.Collections.Generic.Queue<byte[]> inventories = new System.Collections.Generic.Queue<byte[]>();
-        private static readonly System.Collections.Generic.Dictionary<string, int> totals = new System.Collections.Generic.Dictionary<string, int>();
+        private static readonly Queue<byte[]> inventories = new Queue<byte[]>();
+        private static readonly Dictionary<string, int> totals = new Dictionary<string, int>();
         private static bool started;
         internal static void Reset()
         { inventories.Clear(); totals.Clear(); started = false; }
@@ -403,7 +405,7 @@ namespace TravelingMerchant
                 var prefabs = ZNetScene.instance.m_prefabs.Where(p => p && p.GetComponent<Container>())
                     .Select(p => p.name.GetStableHashCode()).ToHashSet();
                 var field = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
-                foreach (ZDO storage in ((System.Collections.Generic.Dictionary<ZDOID, ZDO>)field.GetValue(ZDOMan.instance)).Values)
+                foreach (ZDO storage in ((Dictionary<ZDOID, ZDO>)field.GetValue(ZDOMan.instance)).Values)
                     if (prefabs.Contains(storage.GetPrefab()))
                     {
                         byte[] bytes = storage.GetByteArray(ZDOVars.s_items, null);

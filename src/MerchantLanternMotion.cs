@@ -16,11 +16,11 @@ public sealed class MerchantLanternMotion: MonoBehaviour {
     public Rigidbody Body { get; private set; }
     public ConfigurableJoint Joint { get; private set; }
     public Light Lamp { get; private set; }
-    private UnityEngine.Mesh chainMesh;
+    private Mesh chainMesh;
     private Transform hook;
     private Rigidbody anchor;
     private Vector3 previous;
-    private UnityEngine.SceneManagement.Scene physicsScene;
+    private Scene physicsScene;
     private PhysicsScene simulation;
     private bool initialized;
     public Vector3 RoofPosition => hook.position;

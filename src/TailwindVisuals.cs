@@ -12,7 +12,7 @@ namespace TravelingMerchant.WindGear
             if(Plugin.Dedicated)return;
             var tint=charm?new Color(.45f,.85f,.95f):new Color(.25f,.55f,.9f);
             foreach(var renderer in prefab.GetComponentsInChildren<Renderer>(true))
-                renderer.sharedMaterials=renderer.sharedMaterials.Select(material=>{var copy=new Material(material){color=material.color*tint};return copy;}).ToArray();
+                renderer.sharedMaterials=renderer.sharedMaterials.Select(material=>new Material(material){color=material.color*tint}).ToArray();
             Sprite icon=RenderManager.Instance.Render(prefab,Quaternion.Euler(0,35,-28));
             if(icon)prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons=[icon];
         }
